@@ -1,15 +1,24 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using Evritra.Udc.ClientBroker.Dotnet;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace PluginTests
 {
     /// <summary>
     /// A host object as the client service hands it to a plug-in: it records each call that the
-    /// plug-in makes by reflection.
+    /// plug-in makes by reflection and answers Send with a serialized Result, as the host does.
     /// </summary>
     public class RecordingHost
     {
         public readonly List<string> Logs = new List<string>();
         public readonly List<string> Sent = new List<string>();
+        public readonly List<string> SentToTarget = new List<string>();
+        public string ConfigPolicy = "";
 
         public void LogMessage(int severity, string msg)
         {
@@ -25,7 +34,39 @@ namespace PluginTests
             {
                 Sent.Add(command + " " + data);
             }
-            return "";
+            var result = new Result { isSuccess = true };
+            if (command == "Get-DeviceConfig")
+            {
+                result.cppCliMessage.response.data = new JObject { ["configPolicy"] = ConfigPolicy }.ToString();
+            }
+            return JsonConvert.SerializeObject(result);
+        }
+
+        public string SendToTarget(string command, string data, string targetId, string targetName)
+        {
+            lock (SentToTarget)
+            {
+                SentToTarget.Add(string.Join(" ", command, data, targetId, targetName));
+            }
+            return "shown";
+        }
+
+        public bool Logged(string msg)
+        {
+            lock (Logs)
+            {
+                return Logs.Contains(msg);
+            }
+        }
+
+        public static void WaitFor(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                Thread.Sleep(50);
+            }
+            Assert.True(condition());
         }
     }
 }
