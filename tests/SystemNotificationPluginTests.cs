@@ -62,8 +62,8 @@ namespace PluginTests
             new SystemNotificationPlugin(notTrue).Init();
             new SystemNotificationPlugin(unreadable).Init();
 
-            Assert.Contains(unreadable.Logs, log => log.StartsWith("1 ConfigParseToJson::exception thrown while parsing"));
             RecordingHost.WaitFor(() => notTrue.Logged("4  Oobe value false") && unreadable.Logged("1 GetTimeBasedTrigger:: Trigger not found"));
+            Assert.Contains(unreadable.Logs, log => log.StartsWith("1 ConfigParseToJson::exception thrown while parsing"));
             // Past the policy's delay, so a trigger armed by mistake would have been sent.
             Thread.Sleep(1500);
             Assert.Empty(notTrue.SentToTarget);
