@@ -208,9 +208,8 @@ namespace Evritra.SystemNotificationPlugin
         {
             var triggers = GetTriggersForId(appId);
 
-            // Throws NullReferenceException when the app has no timebased trigger or no
-            // trigger_param. Nothing here catches it, so it ends the watcher task.
-            return GetTimeBasedTrigger(ref triggers).TriggerParam.Oobeproximity;
+            // Null when the app has no timebased trigger or no trigger_param.
+            return GetTimeBasedTrigger(ref triggers)?.TriggerParam?.Oobeproximity;
 
         }
     }
@@ -240,9 +239,11 @@ namespace Evritra.SystemNotificationPlugin
             try
             {
                 _configPolicy.ConfigParseToJson(configPolicy);
-                // The watcher runs off the host's thread so Init returns at once. Its exceptions
-                // go unobserved because the task is never awaited.
-                System.Threading.Tasks.Task.Run(() => InitiateOOBEWatcher(SYSTEM_PLUGIN_GUID, cts.Token));
+                // The watcher runs off the host's thread so Init returns at once. The task is never
+                // awaited, so its exceptions are logged by a continuation.
+                System.Threading.Tasks.Task.Run(() => InitiateOOBEWatcher(SYSTEM_PLUGIN_GUID, cts.Token))
+                    .ContinueWith(t => _pluginHost.LogMessage((int)LogSeverity.Error, "exception occured in OOBE watcher: " + t.Exception.InnerException.Message),
+                        System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
@@ -256,12 +257,15 @@ namespace Evritra.SystemNotificationPlugin
         }
 
         /// <summary>
-        /// Cancellation is only checked before the timer is armed. A timer already armed still
-        /// fires after Stop.
+        /// Cancellation is checked before the timer is armed; a timer already armed is disposed.
         /// </summary>
         public void Stop()
         {
             cts.Cancel();
+            lock (_timerLock)
+            {
+                _timer?.Dispose();
+            }
             _pluginHost.LogMessage((int)LogSeverity.Debug, "Stop message received by SystemNotificationPlugin");
         }
 
@@ -323,8 +327,8 @@ namespace Evritra.SystemNotificationPlugin
         {
             Trigger trigger = _configPolicy.GetTimeBasedTrigger(appId);
             _pluginHost.LogMessage((int)LogSeverity.Debug, " delay in policy :" + trigger.TriggerParam.Delay);
-            // XmlConvert throws FormatException for anything that is not an xs:duration, and that
-            // exception ends the watcher task.
+            // XmlConvert throws FormatException for anything that is not an xs:duration. That
+            // exception ends the watcher task, and its continuation logs it.
             return System.Xml.XmlConvert.ToTimeSpan(trigger.TriggerParam.Delay).TotalMilliseconds;
         }
         /// <summary>
@@ -347,12 +351,18 @@ namespace Evritra.SystemNotificationPlugin
                     if (delayInMiliseconds != 0)
                     {
                         // System.Timers.Timer rejects intervals above Int32.MaxValue ms, about
-                        // 24.8 days, and the catch below then only logs the error.
-                        _timer = new System.Timers.Timer(delayInMiliseconds);
+                        // 24.8 days, so a longer delay is waited out in parts.
+                        double interval = Math.Min(delayInMiliseconds, int.MaxValue);
+                        _timer = new System.Timers.Timer(interval);
                         // One-shot timer, so the command is sent once per arming.
                         _timer.AutoReset = false;
                         _timer.Elapsed += (object sender, ElapsedEventArgs e) =>
                         {
+                            if (delayInMiliseconds > interval)
+                            {
+                                setDelay(delayInMiliseconds - interval, trigger);
+                                return;
+                            }
                             HandleTimer(trigger);
                         };
                         _timer.Start();
@@ -428,17 +438,19 @@ namespace Evritra.SystemNotificationPlugin
             try
             {
 
-                Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                using (Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
                 // With a verbatim string the doubled backslashes stay in the key path.
-                Microsoft.Win32.RegistryKey setupStatus = hklm.OpenSubKey(@"SYSTEM\\Setup\\Status");
-                int auditBoot = 0;
-                if (setupStatus != null)
+                using (Microsoft.Win32.RegistryKey setupStatus = hklm.OpenSubKey(@"SYSTEM\\Setup\\Status"))
                 {
-                    // The cast throws if AuditBoot is not a DWORD. The catch then reports false.
-                    auditBoot = (int)setupStatus.GetValue("AuditBoot", 0);
+                    int auditBoot = 0;
+                    if (setupStatus != null)
+                    {
+                        // The cast throws if AuditBoot is not a DWORD. The catch then reports false.
+                        auditBoot = (int)setupStatus.GetValue("AuditBoot", 0);
 
+                    }
+                    AuditBoot = (auditBoot);
                 }
-                AuditBoot = (auditBoot);
             }
             catch (Exception) { }
 
@@ -456,14 +468,16 @@ namespace Evritra.SystemNotificationPlugin
             try
             {
 
-                Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
-                Microsoft.Win32.RegistryKey userProfilePath = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
                 string defaultProfilePath = string.Empty;
-                if (userProfilePath != null)
+                using (Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
+                using (Microsoft.Win32.RegistryKey userProfilePath = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList"))
                 {
-                    // The Default value is stored as REG_EXPAND_SZ and is returned expanded. If it
-                    // is missing, ToString throws and the path stays empty.
-                    defaultProfilePath = userProfilePath.GetValue("Default").ToString();
+                    if (userProfilePath != null)
+                    {
+                        // The Default value is stored as REG_EXPAND_SZ and is returned expanded. If it
+                        // is missing, ToString throws and the path stays empty.
+                        defaultProfilePath = userProfilePath.GetValue("Default").ToString();
+                    }
                 }
 
                 // On a 32-bit OS the profile folder itself is used instead of its Documents
