@@ -2,16 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
-using Evritra.Udc.ClientBroker.Dotnet;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
+using Evritra.ClientService;
 using Xunit;
 
 namespace PluginTests
 {
     /// <summary>
     /// A host object as the client service hands it to a plug-in: it records each call that the
-    /// plug-in makes by reflection and answers Send with a serialized Result, as the host does.
+    /// plug-in makes by reflection and answers Send through the client service's own PluginHost.Send.
     /// </summary>
     public class RecordingHost
     {
@@ -34,12 +32,7 @@ namespace PluginTests
             {
                 Sent.Add(command + " " + data);
             }
-            var result = new Result { isSuccess = true };
-            if (command == "Get-DeviceConfig")
-            {
-                result.cppCliMessage.response.data = new JObject { ["configPolicy"] = ConfigPolicy }.ToString();
-            }
-            return JsonConvert.SerializeObject(result);
+            return new PluginHost(ConfigPolicy).Send(command, data);
         }
 
         public string SendToTarget(string command, string data, string targetId, string targetName)
