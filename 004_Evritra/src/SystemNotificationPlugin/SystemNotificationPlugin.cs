@@ -100,7 +100,7 @@ namespace Evritra.SystemNotificationPlugin
     /// </summary>
     internal class ConfigPolicyParser
     {
-        private Newtonsoft.Json.Linq.JArray _appSettings;
+        private JArray _appSettings;
         private readonly PluginHostInvokerV1 _pluginHost;
 
         private Dictionary<string, AppSetting> _appSettingsDict = new Dictionary<string, AppSetting>();
@@ -118,11 +118,11 @@ namespace Evritra.SystemNotificationPlugin
         {
             try
             {
-                var resultAppSetting = Newtonsoft.Json.JsonConvert.DeserializeObject<Evritra.Udc.ClientBroker.Dotnet.Result>(configPolicy);
-                var jObj = Newtonsoft.Json.Linq.JObject.Parse(resultAppSetting.cppCliMessage.response.data);
+                var result = JsonConvert.DeserializeObject<Evritra.Udc.ClientBroker.Dotnet.Result>(configPolicy);
+                var jObj = JObject.Parse(result.cppCliMessage.response.data);
                 var configPolicyValue = jObj["configPolicy"].Value<string>();
-                var jObjConfigPolicy = Newtonsoft.Json.Linq.JObject.Parse(configPolicyValue);
-                _appSettings = jObjConfigPolicy["udc_config"]["config_policy"]["app_settings"].ToObject<Newtonsoft.Json.Linq.JArray>();
+                var jObjConfigPolicy = JObject.Parse(configPolicyValue);
+                _appSettings = jObjConfigPolicy["udc_config"]["config_policy"]["app_settings"].ToObject<JArray>();
             }
             catch (Exception e)
             {
@@ -134,7 +134,7 @@ namespace Evritra.SystemNotificationPlugin
         /// Returns the first trigger whose type is exactly "timebased". It returns null for a null
         /// or empty list, and callers that dereference the result then throw.
         /// </summary>
-        public Trigger GetTimeBasedTrigger(ref List<Trigger> triggers)
+        public Trigger GetTimeBasedTrigger(List<Trigger> triggers)
         {
             if (triggers != null && triggers.Count > 0)
             {
@@ -152,8 +152,7 @@ namespace Evritra.SystemNotificationPlugin
 
         public Trigger GetTimeBasedTrigger(string appId)
         {
-            var triggers = GetTriggersForId(appId);
-            return GetTimeBasedTrigger(ref triggers);
+            return GetTimeBasedTrigger(GetTriggersForId(appId));
         }
 
 
@@ -184,15 +183,15 @@ namespace Evritra.SystemNotificationPlugin
                     return value.Settings.Triggers;
                 }
                 //search for the application id , once we have it , return the triggers
-                foreach (Newtonsoft.Json.Linq.JToken jtoken in _appSettings)
+                foreach (JToken jtoken in _appSettings)
                 {
 
-                    Newtonsoft.Json.Linq.JObject o = (Newtonsoft.Json.Linq.JObject)jtoken;
+                    JObject appSettingJson = (JObject)jtoken;
                     // Each entry must be a JSON object with application_id. Otherwise the cast or
                     // the ToString throws out of this method.
-                    if (o["application_id"].ToString() == appId)
+                    if (appSettingJson["application_id"].ToString() == appId)
                     {
-                        var appSetting = JsonConvert.DeserializeObject<AppSetting>(o.ToString());
+                        var appSetting = JsonConvert.DeserializeObject<AppSetting>(appSettingJson.ToString());
                         _appSettingsDict[appId] = appSetting;
                         return appSetting.Settings.Triggers;
                     }
@@ -206,10 +205,8 @@ namespace Evritra.SystemNotificationPlugin
 
         public string GetOobeForId(string appId)
         {
-            var triggers = GetTriggersForId(appId);
-
             // Null when the app has no timebased trigger or no trigger_param.
-            return GetTimeBasedTrigger(ref triggers)?.TriggerParam?.Oobeproximity;
+            return GetTimeBasedTrigger(GetTriggersForId(appId))?.TriggerParam?.Oobeproximity;
 
         }
     }
@@ -301,11 +298,11 @@ namespace Evritra.SystemNotificationPlugin
         /// </summary>
         private void sendTrigger(DateTime expectedTriggerTime, Trigger trigger)
         {
-            var durationWaited = expectedTriggerTime - DateTime.Now;
+            var durationToWait = expectedTriggerTime - DateTime.Now;
             double miliseconds = 0;
-            if (durationWaited.TotalMilliseconds > 0)
+            if (durationToWait.TotalMilliseconds > 0)
             {
-                miliseconds = durationWaited.TotalMilliseconds;
+                miliseconds = durationToWait.TotalMilliseconds;
             }
             setDelay(miliseconds, trigger);
         }
@@ -329,7 +326,7 @@ namespace Evritra.SystemNotificationPlugin
             _pluginHost.LogMessage((int)LogSeverity.Debug, " delay in policy :" + trigger.TriggerParam.Delay);
             // XmlConvert throws FormatException for anything that is not an xs:duration. That
             // exception ends the watcher task, and its continuation logs it.
-            return System.Xml.XmlConvert.ToTimeSpan(trigger.TriggerParam.Delay).TotalMilliseconds;
+            return XmlConvert.ToTimeSpan(trigger.TriggerParam.Delay).TotalMilliseconds;
         }
         /// <summary>
         /// Only one timer exists at a time. Rearming disposes the previous one under _timerLock so
@@ -433,7 +430,7 @@ namespace Evritra.SystemNotificationPlugin
         /// <returns></returns>
         private static bool IsWindowsInAuditBoot()
         {
-            int AuditBoot = 0;
+            int auditBoot = 0;
 
             try
             {
@@ -442,19 +439,17 @@ namespace Evritra.SystemNotificationPlugin
                 // With a verbatim string the doubled backslashes stay in the key path.
                 using (Microsoft.Win32.RegistryKey setupStatus = hklm.OpenSubKey(@"SYSTEM\\Setup\\Status"))
                 {
-                    int auditBoot = 0;
                     if (setupStatus != null)
                     {
                         // The cast throws if AuditBoot is not a DWORD. The catch then reports false.
                         auditBoot = (int)setupStatus.GetValue("AuditBoot", 0);
 
                     }
-                    AuditBoot = (auditBoot);
                 }
             }
             catch (Exception) { }
 
-            return AuditBoot != 0;
+            return auditBoot != 0;
         }
 
         /// <summary>
@@ -463,7 +458,7 @@ namespace Evritra.SystemNotificationPlugin
         /// <returns></returns>
         private static string GetDefaultUserDocumentsPath()
         {
-            string ProfilePath = string.Empty;
+            string profilePath = string.Empty;
 
             try
             {
@@ -484,16 +479,16 @@ namespace Evritra.SystemNotificationPlugin
                 // subfolder.
                 if (Environment.Is64BitOperatingSystem)
                 {
-                    ProfilePath = System.IO.Path.Combine(defaultProfilePath, "Documents");
+                    profilePath = System.IO.Path.Combine(defaultProfilePath, "Documents");
                 }
                 else
                 {
-                    ProfilePath = defaultProfilePath;
+                    profilePath = defaultProfilePath;
                 }
             }
             catch (Exception) { }
 
-            return ProfilePath;
+            return profilePath;
         }
     }
 }
