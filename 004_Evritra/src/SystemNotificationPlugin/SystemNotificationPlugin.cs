@@ -436,8 +436,7 @@ namespace Evritra.SystemNotificationPlugin
             {
 
                 using (Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
-                // With a verbatim string the doubled backslashes stay in the key path.
-                using (Microsoft.Win32.RegistryKey setupStatus = hklm.OpenSubKey(@"SYSTEM\\Setup\\Status"))
+                using (Microsoft.Win32.RegistryKey setupStatus = hklm.OpenSubKey(@"SYSTEM\Setup\Status"))
                 {
                     if (setupStatus != null)
                     {
