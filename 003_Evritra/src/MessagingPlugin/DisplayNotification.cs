@@ -59,7 +59,7 @@ namespace Evritra.MessagingPlugin
 				.AddText(template.ActionData.Title)
 				.AddText(GetUiText(template.ActionData));
 
-			AddButtons(template.ActionData, ref toast);
+			AddButtons(template.ActionData, toast);
 			return toast;
 		}
 		private ToastDuration GetToastDuration(string duration)
@@ -81,10 +81,10 @@ namespace Evritra.MessagingPlugin
 
 			// Yields null when no "textView" element exists; the toast then gets a null second
 			// text line.
-			return actionData.UiElements.Where(ui => ui.Type == "textView").Select(ui => ui.Title).FirstOrDefault(); ;
+			return actionData.UiElements.Where(ui => ui.Type == "textView").Select(ui => ui.Title).FirstOrDefault();
 		}
 
-		private void AddButtons(ActionData actionData, ref ToastContentBuilder toast)
+		private void AddButtons(ActionData actionData, ToastContentBuilder toast)
 		{
 			foreach (var uiElement in actionData.UiElements)
 			{
@@ -132,9 +132,9 @@ namespace Evritra.MessagingPlugin
 		private void OnLaunchedOrActivated(ToastNotificationActivatedEventArgsCompat e)
 		{
 			// The argument arrives URL-encoded, so it is decoded before splitting.
-			var str = HttpUtility.UrlDecode(e.Argument);
-			_host.LogMessage((int)LogSeverity.Debug, "OnLaunchedOrActivated for " + str);
-			Dictionary<string, string> queryParameters = SplitArguments(str);
+			var argument = HttpUtility.UrlDecode(e.Argument);
+			_host.LogMessage((int)LogSeverity.Debug, "OnLaunchedOrActivated for " + argument);
+			Dictionary<string, string> queryParameters = SplitArguments(argument);
 			string action;
 			queryParameters.TryGetValue("action", out action);
 			if (action == "launchApp")

@@ -38,13 +38,13 @@ namespace Evritra.MessagingPlugin
 				JObject parsedMessage = JObject.Parse(messagePayload);
 				return (string)parsedMessage["message_id"];
 			}
-			catch (Newtonsoft.Json.JsonReaderException Ex)
+			catch (Newtonsoft.Json.JsonReaderException ex)
 			{
-				return Ex.Message;
+				return ex.Message;
 			}
 		}
 
-		public ActionTemplate GetActionTemplateForId(string Id)
+		public ActionTemplate GetActionTemplateForId(string id)
 		{
 			try
 			{
@@ -52,7 +52,7 @@ namespace Evritra.MessagingPlugin
 				// it are never reached.
 				foreach (var elem in _rootObject.ActionTemplates)
 				{
-					if (elem.Id == Id)
+					if (elem.Id == id)
 					{
 						return elem;
 					}

@@ -28,10 +28,10 @@ namespace Evritra.Plugin
 
 		public void LogMessage(int logSeverity, string msg)
 		{
-			object[] obj = { logSeverity, msg };
+			object[] parameters = { logSeverity, msg };
 			// The argument order must match the host's LogMessage signature: severity first, then
 			// text.
-			_logMessageMethod?.Invoke(_pluginHost, obj);
+			_logMessageMethod?.Invoke(_pluginHost, parameters);
 		}
 
 		public string Send(string command, string data)
