@@ -43,7 +43,7 @@ namespace Evritra.CoreTelemetryPlugin
         {
             // Debug is passed as its integer value 4 because the host method is reached by
             // reflection.
-            _pluginHost.LogMessage((int)LogSeverity.Debug, $"Stop message received by CoreTelemetryPlugin");
+            _pluginHost.LogMessage((int)LogSeverity.Debug, "Stop message received by CoreTelemetryPlugin");
         }
     }
 }
