@@ -26,7 +26,7 @@ namespace Evritra.Plugin
 	}
 
 	/// <summary>
-	/// LogSeverity defAault set to LogSeverity.Off. When user specify severity in the run configuration,
+	/// LogSeverity default set to LogSeverity.Off. When user specify severity in the run configuration,
 	/// severity with equal or higher ranking specified in the run configuration will be logged.
 	/// For example, if LogSeverity.Info is specified, then all messages with LogSeverity.Info,
 	/// LogSeverity.Warning, and LogSeverity.Error will be logged.
